@@ -1,0 +1,7 @@
+namespace zalvano
+{
+	public abstract class ProcessUnitFactory
+	{
+		public abstract ProcessUnit CreateProcessUnit();
+	}
+}
