@@ -474,7 +474,7 @@ namespace zalvano
                     case SocketReturnCode.OK:
                         if (IsConnected())
                         {
-                            m_EventFlag &= ~EventFlag.EPOLLOUT;
+                            m_EventFlag &= ~EventFlag.WRITE;
                         }
 
                         break;
@@ -503,7 +503,7 @@ namespace zalvano
 
 				m_ConnectState = CONNECT_STATE_CONNECTED;
 
-                EnableNonBlocking(true);
+                EnableNonBlocking(true, 0);
 
                 // 送信
                 if (0 < m_pPostBuf.GetPos())

@@ -286,7 +286,7 @@ namespace zalvano
                 return MSGMETA_RET_CODE.MSGMETA_RET_ERROR;
             }
 
-            if ( m_RelayConnector[connIdx].Post( metaData ) == RelayConnector.RELAY_RET_CODE.RELAY_RET_SUCCEEDED )
+            if ( m_RelayConnector[connIdx].Post( metaData ) == Connector.CONNECTOR_RET_CODE.OK )
             {
                 return MSGMETA_RET_CODE.MSGMETA_RET_SUCCEEDED;
             }

@@ -348,7 +348,7 @@ namespace zalvano
             foreach (DictionaryEntry map in this.m_mapOutPollingRequestSocketList)
             {
                 BaseSocket pSocket = ((BaseSocket)map.Value);
-                pSocket.SetEvent(BaseSocket.EVENT_INPUT | BaseSocket.EVENT_OUTPUT);
+                pSocket.SetEvent(BaseSocket.EventFlag.READ | BaseSocket.EventFlag.WRITE);
             }
             this.m_mapOutPollingRequestSocketList.Clear();
             Utility.THREAD_SAFE_UNLOCK(m_SetOutPollingRequestSocketListMutex);

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 
-namespace zalvano
+namespace zalvano.RPCIDsPU
 {
     /// <summary>
     /// コネクションID管理クラス

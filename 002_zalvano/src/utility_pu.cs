@@ -111,4 +111,46 @@ namespace zalvano
         // App定義用開始定義
         MSGMETA_TYPE_APP_START___ = 0x10000,
     }
+
+    // リレーサーバとの通信フレーム種別(0は未設定)
+    public enum COMMID
+    {
+        NORMAL_COMM_REQ = 1,
+        NORMAL_COMM_RES,
+        ADDR_COMM_REQ,
+        ADDR_COMM_RES,
+        CRYPTO_COMM_REQ,
+        CRYPTO_COMM_RES,
+        COMPRESS_CRYPTO_COMM_REQ,
+        COMPRESS_CRYPTO_COMM_RES,
+        NORMAL_MESSAGE,
+        ADDR_MESSAGE,
+        NORMAL_MESSAGE_STREAM,
+        ADDR_MESSAGE_STREAM,
+        NORMAL_COMPRESS_MESSAGE,
+        ADDR_COMPRESS_MESSAGE,
+        PLAIN_MESSAGE,
+        DIRECT_PROCESSUNIT_REQUEST,
+    }
+
+    // 暗号化フラグ
+    public enum ZALVANO_CONST
+    {
+        ZALVANO_CRYPTO_ENCRYPT = 1 << 0,
+        ZALVANO_CRYPTO_COMPRESS = 1 << 1,
+    }
+
+    public enum RPC_PACKET_TYPE_VALUE
+    {
+        RPC_CONNECT = 1,
+        RPC_RETURN_CONNECT,
+    }
+
+    public class MessageFactory
+    {
+        public const uint MSGH_FROM_ZALVANO = (uint)MSGMETA_TYPE_LIB.MSGMETA_TYPE_LIB_SERVER_TOLOCALPU;
+        public const uint MSGH_FROM_CONNECTOR = (uint)MSGMETA_TYPE_LIB.MSGMETA_TYPE_LIB_CNCTR_GAME;
+        public const uint MSGID_CONNECTOR_DISCONNECTED = (uint)PACKET_TYPE_LIB.PKTTYPE_CLC_CONDISCONNECTED;
+        public const uint MSGID_SYSTEM_NEW_PU_NOTIFY = (uint)PACKET_TYPE_LIB.PKTTYPE_PNW_PUINFSYNENV_PUADD;
+    }
 }
