@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using zalvano;
+using zalvano.RPCIDsPU;
 using Xunit;
 
 // インターフェイス1だけを受け付け、受信・ヘルスチェック・切断・イベントを記録するRPCユニット
@@ -16,10 +17,26 @@ public class TestRPCUnit : RPCBasePU
         return intf == 1;
     }
 
+    public List<string> m_Texts = new List<string>();
+    public List<uint> m_Messages = new List<uint>();
+
     public override uint RPC_RecvBase(EndianStream es, uint type, uint intf, ushort sz, ulong conid)
     {
         m_Received.Add(conid);
+        if (sz > 0)
+        {
+            string text;
+            uint length;
+            cRPC_ID.GetStringFromStream(out text, es, out length);
+            m_Texts.Add(text);
+        }
         return 0;
+    }
+
+    public override MSGPROC_RET_CODE ProcProcessUnitMessage(MessageMeta i_pMeta)
+    {
+        m_Messages.Add(i_pMeta.id);
+        return base.ProcProcessUnitMessage(i_pMeta);
     }
 
     public override void RPC_QueryHealthCheck(ulong rpcId)

@@ -483,6 +483,11 @@ namespace zalvano
                         break;
                 }
             }
+            else if (code == SocketReturnCode.DISCONNECT || code == SocketReturnCode.ERROR)
+            {
+                // 受信で切断・エラーを検知したらソケットを破棄させる
+                bRet = false;
+            }
             return bRet;
         }
 
