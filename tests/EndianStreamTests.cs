@@ -52,6 +52,15 @@ public class EndianStreamTests
 
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, Bytes(big));
         Assert.Equal(new byte[] { 4, 3, 2, 1 }, Bytes(little));
+
+        // 受信したビッグエンディアンのバイト列から読み戻す
+        big.put((UInt16)0x0506);
+        EndianStream received = new EndianStream(Bytes(big), big.size(), EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_BIG);
+        UInt32 first; UInt16 second;
+        received.get(out first);
+        received.get(out second);
+        Assert.Equal(0x01020304u, first);
+        Assert.Equal(0x0506, second);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using zalvano;
 using zalvano.RPCIDsPU;
@@ -140,5 +141,21 @@ public class RPCBasePUTests
         Assert.False(m_Unit.IsConfirmedRPC(silent));
         Assert.Equal(new KeyValuePair<ulong, RPCBasePU.DISCONNECT_STATE>(101, RPCBasePU.DISCONNECT_STATE.DISCONNECT_STATE_RPC_TIMEOUT), m_Unit.m_Disconnected[0]);
         Assert.Equal(answered, m_Unit.m_Queried[m_Unit.m_Queried.Count - 1]);
+    }
+
+    [Fact]
+    public void HealthCheckTakesTheBlocksInTurn()
+    {
+        // 1ブロック100接続なので、101接続で2ブロックになる
+        for (ulong peer = 300; peer <= 400; ++peer)
+        {
+            Dispatch((uint)RPC_PACKET_TYPE_VALUE.RPC_CONNECT, peer);
+        }
+        m_Unit.SetHealthCheckUpdateTime(1);
+
+        m_Unit.RPC_Update();
+        Thread.Sleep(20);
+        m_Unit.RPC_Update();
+        Assert.Equal(m_Unit.m_Received.OrderBy(id => id), m_Unit.m_Queried.OrderBy(id => id));
     }
 }

@@ -128,7 +128,7 @@ namespace zalvano
 
 			try
 			{
-				m_sd.Blocking = true;
+				m_sd.Blocking = !on;
 				
 				if( !on )
 				{

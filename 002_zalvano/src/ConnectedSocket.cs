@@ -117,9 +117,9 @@ namespace zalvano
 
         protected void EndConnect(Socket socket)
         {
-            if (m_sd == null)
+            // 同時に完了した接続試行のうち、採用するソケットは一つだけ
+            if (System.Threading.Interlocked.CompareExchange(ref m_sd, socket, null) == null)
             {
-                m_sd = socket;
                 FuncConnected();
 			}
 			else
@@ -138,6 +138,13 @@ namespace zalvano
             }
             catch (SocketException e)
             {
+                ((Socket)result.AsyncState).Close();
+                if (m_sd == null)
+                {
+                    // 接続できたソケットがまだなければエラーを記録する
+                    m_ConnectState = CONNECT_STATE_ERROR;
+                    m_ConnectErrorCode = e.ErrorCode;
+                }
                 switch (e.ErrorCode)
                 {
                     case (int)SocketError.NetworkUnreachable:
@@ -315,7 +322,7 @@ namespace zalvano
             {
                 int n_uiSize = 0;
 
-                n_uiSize = m_sd.Send(pSend);
+                n_uiSize = m_sd.Send(pSend, (int)i_uiSize, SocketFlags.None);
                 if (n_uiSize < i_uiSize)
                 {
                     retCode = SocketReturnCode.AGAIN;
@@ -323,6 +330,11 @@ namespace zalvano
                 }
 
                 o_uiSize = (uint)n_uiSize;
+            }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.WouldBlock)
+            {
+                // 送信バッファがいっぱいなので、次の書き込み通知で送る
+                retCode = SocketReturnCode.AGAIN;
             }
             catch (Exception e)
             {
@@ -420,15 +432,17 @@ namespace zalvano
             }
             catch (SocketException e)
             {
-                int code = e.ErrorCode;
-                if (code == (int)SocketError.ConnectionAborted)
+                SocketError code = e.SocketErrorCode;
+                if (code == SocketError.ConnectionAborted)
                 {
-                    // Windows特有のエラー
+                    // 接続が中断された
                     retCode = SocketReturnCode.DISCONNECT;
                 }
-                else
+                else if (code != SocketError.WouldBlock)	// 非ブロッキングで受信データがないときは OK
                 {
+                    // 相手からのリセットなど: ソケットを破棄させる
                     Logger.MLNLOG_DEBUG("SocketException : ConnectedSocket::Recv ErrorCode=" + e.ErrorCode + " " + e.ToString());
+                    retCode = SocketReturnCode.ERROR;
                 }
             }
             catch (Exception e)

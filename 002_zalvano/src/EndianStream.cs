@@ -40,9 +40,9 @@ namespace zalvano
             m_vBuffer = new MemoryStream();
         }
         /// <summary>
-        /// Copies iSize bytes of byteBuf in through _put. If the stream order is not native, the
-        /// whole input block is byte-reversed as one unit, not per field. The write cursor ends at
-        /// iSize and the read cursor stays at 0.
+        /// Copies iSize bytes of byteBuf in as they are: they are already in the stream's order, and
+        /// each value is swapped as it is read. The write cursor ends at iSize and the read cursor
+        /// stays at 0.
         /// </summary>
         public EndianStream(byte[] byteBuf, UInt32 iSize, STREAM_ENDIAN i_Endian = STREAM_ENDIAN.STREAM_ENDIAN_LITTLE)
         {
@@ -58,7 +58,7 @@ namespace zalvano
 
             m_vBuffer = new MemoryStream();
 
-            _put(byteBuf, iSize);
+            _write_solid(byteBuf, iSize);
         }
 
         /// <summary>

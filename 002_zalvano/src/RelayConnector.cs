@@ -444,6 +444,7 @@ namespace zalvano
 				if (encryptedLength >= 65534) {
 					String msg = String.Format("Failed to encrypt. size = 0x{0:X}, pkttype=0x{1:X}, dst=0x{2:X}, src=0x{3:X}", encryptedLength, i_pMeta.id, i_pMeta.dadr, i_pMeta.sadr);
 					Utility.ZALVANO_TRACE_LOG(msg);
+					return CONNECTOR_RET_CODE.ERROR;	// サイズが16ビットに収まらない
 				}
 
 				if (!EncryptData(rawBuf, rawBufLength, out encryptedBody)) {

@@ -313,6 +313,8 @@ namespace zalvano.RPCIDsPU
 
 			if (mHealthCheckBlockInfoMap.ContainsKey(mRoundRobinBlockId))
 			{
+				// 前回のブロックの次へ進める(最後のブロックの次は先頭)
+				while (enumerator.MoveNext() && enumerator.Current.Key != mRoundRobinBlockId) { }
 				if (1 < healthCheckBlockNum && enumerator.MoveNext())
 				{
 					healthCheckBlockInfo = enumerator.Current.Value;
