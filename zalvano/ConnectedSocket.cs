@@ -35,7 +35,7 @@ namespace zalvano
         /// 通知関数
         /// ソケットの状態を通知する
         /// </summary>
-        private notiyDelegate m_fnNotify;
+        private notifyDelegate m_fnNotify;
 		
 		/// <summary>
 		/// ソケットの接続状態
@@ -549,7 +549,7 @@ namespace zalvano
                 retCode = sock_ret;
             }
             else if (m_Connector == null ||
-                      m_Connector.NotifyReceive(this, m_pRecvBuf) == (int)Connector.CONNECTOR_RET_CODE.OK)
+                      m_Connector.NotifyReceive(this, m_pRecvBuf) == Connector.CONNECTOR_RET_CODE.OK)
             {
                 retCode = SocketReturnCode.OK;
             }
@@ -574,6 +574,6 @@ namespace zalvano
         }
 
         /// <summary>デリゲート定義</summary>
-        private delegate SocketReturnCode notiyDelegate();
+        private delegate SocketReturnCode notifyDelegate();
     }
 }

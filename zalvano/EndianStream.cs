@@ -281,7 +281,7 @@ namespace zalvano
 
                 pBuff[ret] = 0;
 
-                str = encoding.GetString(pBuff, 0, (int)ret);
+                str = encoding.GetString(pBuff, 0, ret);
 
                 // m_pfunc_read_s leaves m_uiReadPos unchanged, so the cursor is moved past the
                 // string bytes explicitly here.

@@ -15,7 +15,7 @@ namespace zalvano
 			public byte    ucCatLow;
 		}
 
-		public static uint INVALID_CONNID = (uint)0;
+		public static uint INVALID_CONNID = 0;
 		private System.Collections.Hashtable m_mapSystemExistingPuIdList;
 		private Int32 m_PuIdListRWLock;
 

@@ -385,7 +385,7 @@ namespace zalvano
                 default:
                     {
                         zalvano.Utility.DNALOG_DNA_NOTICE_RT( i_pMeta.id.ToString() + "  receieve unknown pu_message type (puType=%u, puId=0x%016llx, puGid=0x%016llx, pkttype=0x%08x, from=%s-0x%016llx\n",
-                        this.m_uiType, this.Id, this.GId, i_pMeta.id, i_pMeta.type == 8192u ? "lpu" : "gpu", i_pMeta.sadr );
+                        this.m_uiType, this.Id, this.GId, i_pMeta.id, i_pMeta.type == (uint)MSGMETA_TYPE_LIB.MSGMETA_TYPE_LIB_PU_TOLOCAL ? "lpu" : "gpu", i_pMeta.sadr );
                         break;
                     }
             }

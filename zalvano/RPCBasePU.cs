@@ -203,8 +203,8 @@ namespace zalvano
         {
             // Convenience overload for callers that only need the timed-out list; the
             // per-connection health check list is discarded.
-            List<RPCIDsPU.cRPC_ID.HealthCheckInfo> healthChechInfoList = new List<RPCIDsPU.cRPC_ID.HealthCheckInfo>();
-            this.StartHealthCheck(waitTime, ref healthChechInfoList, ref disconnectedPUUIDList);
+            List<RPCIDsPU.cRPC_ID.HealthCheckInfo> healthCheckInfoList = new List<RPCIDsPU.cRPC_ID.HealthCheckInfo>();
+            this.StartHealthCheck(waitTime, ref healthCheckInfoList, ref disconnectedPUUIDList);
         }
 
         public void EndHealthCheck(UInt64 rpcId)

@@ -264,7 +264,7 @@ namespace zalvano
 					PACKET_HEADER st_header = new PACKET_HEADER();
 					st_header.get(buffer);
 					
-					if (st_header.type == (uint)MessageFactory.MSGID_SYSTEM_NEW_PU_NOTIFY) {
+					if (st_header.type == MessageFactory.MSGID_SYSTEM_NEW_PU_NOTIFY) {
 						PACKET_PNW_PUID puid = new PACKET_PNW_PUID(); puid.get(buffer);
 						m_SendPUUID = puid.puUniqueId;
 					} else {
@@ -286,7 +286,7 @@ namespace zalvano
 								if (wkCommonKey != null) {
 									buffer.read(wkCommonKey, header.size);
 									m_CryptCommonKey = m_pRSA.Decrypt(wkCommonKey, false);
-									m_CryptFlag = ((uint)COMMID.COMPRESS_CRYPTO_COMM_RES == header.type) ? (uint)((uint)ZALVANO_CONST.ZALVANO_CRYPTO_ENCRYPT|(uint)ZALVANO_CONST.ZALVANO_CRYPTO_COMPRESS) : (uint)ZALVANO_CONST.ZALVANO_CRYPTO_ENCRYPT;
+									m_CryptFlag = ((uint)COMMID.COMPRESS_CRYPTO_COMM_RES == header.type) ? ((uint)ZALVANO_CONST.ZALVANO_CRYPTO_ENCRYPT|(uint)ZALVANO_CONST.ZALVANO_CRYPTO_COMPRESS) : (uint)ZALVANO_CONST.ZALVANO_CRYPTO_ENCRYPT;
 									m_Blowfish = new BlowFish(m_CryptCommonKey);
 								}
 							}
@@ -344,7 +344,7 @@ namespace zalvano
 					relayedBuf = new EndianStream(relayedData, rawBufLength, EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
 					relayedPacket.get(relayedBuf);
 						
-					if (relayedPacket.type == (uint)MessageFactory.MSGID_SYSTEM_NEW_PU_NOTIFY) {
+					if (relayedPacket.type == MessageFactory.MSGID_SYSTEM_NEW_PU_NOTIFY) {
 						PACKET_PNW_PUID puid = new PACKET_PNW_PUID(); puid.get(relayedBuf);
 						m_SendPUUID = puid.puUniqueId;
 					} else {
@@ -404,7 +404,7 @@ namespace zalvano
 				packetHeader.size = (ushort)i_pMeta.size();
 				pBody = new EndianStream(EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
 				packetHeader.put(pBody);
-				pBody.write(i_pMeta.data(), (uint)i_pMeta.size());
+				pBody.write(i_pMeta.data(), i_pMeta.size());
 			}
 
 			PACKET_HEADER wrapper= new PACKET_HEADER();
@@ -502,15 +502,15 @@ namespace zalvano
 			}
 
 			byte[] modulus;
-			int sendpackst;
+			int modulusLength;
 			if (m_pRSA == null) {
 				return;
 			}
 
 			modulus = m_pRSA.ExportParameters(false).Modulus;
-			sendpackst = modulus.Length;
+			modulusLength = modulus.Length;
 
-			EndianStream pBody = new EndianStream( modulus,(uint)sendpackst, EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
+			EndianStream pBody = new EndianStream( modulus,(uint)modulusLength, EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
 
 			PACKET_HEADER ph;
 			ph.type = m_bCompress ? (uint)COMMID.COMPRESS_CRYPTO_COMM_REQ: (uint)COMMID.CRYPTO_COMM_REQ;

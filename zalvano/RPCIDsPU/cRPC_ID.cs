@@ -190,7 +190,7 @@ namespace zalvano.RPCIDsPU
             var confirmCID = new Connect_Bank();
             confirmCID.mPUUID_Dest = destID;
             confirmCID.mPUUID_Src = srcID;
-            confirmCID.mConnect = ((ulong)intf_id << 32) | (ulong)assignID;
+            confirmCID.mConnect = ((ulong)intf_id << 32) | assignID;
             confirmCID.mFlag = 0;
             m_IDarray.Add(confirmCID);
             return confirmCID.mConnect;
